@@ -69,12 +69,18 @@ public sealed class IpcRouter
             var data = handler(new IpcArgs(args));
             reply(JsonSerializer.Serialize(new { id, ok = true, data }, Json.Options));
         }
+        catch (IpcException ex)
+        {
+            reply(Error(id, ex.Code, ex.Message));
+        }
         catch (Exception ex)
         {
-            var code = ex is IpcException ipc ? ipc.Code : "internal";
-            if (ex is not IpcException) AppPaths.Log($"命令 {cmd} 失败: {ex}");
-            reply(JsonSerializer.Serialize(new { id, ok = false, error = new { code, message = ex.Message } }, Json.Options));
+            AppPaths.Log($"命令 {cmd} 失败: {ex}");
+            reply(Error(id, "internal", ex.Message));
         }
         return Task.CompletedTask;
     }
+
+    private static string Error(JsonElement? id, string code, string message)
+        => JsonSerializer.Serialize(new { id, ok = false, error = new { code, message } }, Json.Options);
 }
