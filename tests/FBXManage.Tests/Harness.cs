@@ -9,7 +9,6 @@ public sealed class Harness : IDisposable
 {
     public string Dir { get; } = Directory.CreateTempSubdirectory("fbxmanage-").FullName;
     public string SettingsFile => Path.Combine(Dir, "settings.json");
-    public SettingsStore Store { get; }
     public WebHostMap Hosts { get; } = new();
     public IpcRouter Router { get; } = new();
     public List<(string Event, string Data)> Pushed { get; } = new();
@@ -17,9 +16,9 @@ public sealed class Harness : IDisposable
 
     public Harness()
     {
-        Store = new SettingsStore(SettingsFile);
-        var library = new LibraryService(Store, Hosts);
-        LibraryCommands.Register(Router, library, Store, (e, d) => Pushed.Add((e, JsonSerializer.Serialize(d, Json.Options))));
+        var store = new SettingsStore(SettingsFile);
+        var library = new LibraryService(store, Hosts);
+        LibraryCommands.Register(Router, library, store, (e, d) => Pushed.Add((e, JsonSerializer.Serialize(d, Json.Options))));
     }
 
     /// <summary>发送一条消息，返回整条回复。</summary>

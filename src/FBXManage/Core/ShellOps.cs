@@ -23,23 +23,27 @@ public static class ShellOps
 
     public static void OpenWithDefaultApp(string path)
     {
-        if (!File.Exists(path) && !Directory.Exists(path)) throw new IpcException("not_found", "路径不存在");
+        RequireExisting(path);
         Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
     }
 
     public static void RevealInExplorer(string path)
     {
-        if (!File.Exists(path) && !Directory.Exists(path)) throw new IpcException("not_found", "路径不存在");
+        RequireExisting(path);
         Process.Start(new ProcessStartInfo("explorer.exe", $"/select,\"{path}\"") { UseShellExecute = true });
     }
 
     public static void MoveToRecycleBin(string path)
     {
+        RequireExisting(path);
         if (Directory.Exists(path))
             FileSystem.DeleteDirectory(path, UIOption.OnlyErrorDialogs, RecycleOption.SendToRecycleBin);
-        else if (File.Exists(path))
-            FileSystem.DeleteFile(path, UIOption.OnlyErrorDialogs, RecycleOption.SendToRecycleBin);
         else
-            throw new IpcException("not_found", "路径不存在");
+            FileSystem.DeleteFile(path, UIOption.OnlyErrorDialogs, RecycleOption.SendToRecycleBin);
+    }
+
+    private static void RequireExisting(string path)
+    {
+        if (!File.Exists(path) && !Directory.Exists(path)) throw new IpcException("not_found", "路径不存在");
     }
 }
