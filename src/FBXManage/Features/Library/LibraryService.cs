@@ -320,14 +320,14 @@ public sealed class LibraryService
             string dest = Path.Combine(parent, newName);
             if (string.Equals(dest, path, StringComparison.OrdinalIgnoreCase)) return BuildFolderCard(root, new DirectoryInfo(path));
             if (Directory.Exists(dest) || File.Exists(dest)) throw new IpcException("exists", "同名文件夹已存在");
-            Directory.Move(path!, dest);
+            Directory.Move(path, dest);
             return BuildFolderCard(root, new DirectoryInfo(dest));
         }
         if (File.Exists(path))
         {
             string dest = Path.Combine(Path.GetDirectoryName(path)!, newName);
             if (Directory.Exists(dest) || File.Exists(dest)) throw new IpcException("exists", "同名文件已存在");
-            File.Move(path!, dest);
+            File.Move(path, dest);
             return BuildFileCard(root, new FileInfo(dest));
         }
         throw new IpcException("not_found", "路径不存在");
@@ -338,7 +338,7 @@ public sealed class LibraryService
         var root = RootOf(path ?? "") ?? throw new IpcException("forbidden", "该路径不属于任何模型库");
         if (string.Equals(path!.TrimEnd('\\'), root.Path, StringComparison.OrdinalIgnoreCase))
             throw new IpcException("forbidden", "不能删除模型库根目录，请先在设置里移除");
-        ShellOps.MoveToRecycleBin(path!);
+        ShellOps.MoveToRecycleBin(path);
         Settings.Favorites.RemoveAll(p => string.Equals(p, path, StringComparison.OrdinalIgnoreCase));
         Settings.Recent.RemoveAll(p => string.Equals(p, path, StringComparison.OrdinalIgnoreCase));
         _store.Save();
@@ -542,7 +542,7 @@ public sealed class LibraryService
         var m = ReadMeta(dir.FullName);
         if (!string.IsNullOrWhiteSpace(m?.Cover))
         {
-            var p = Path.Combine(meta, m!.Cover!);
+            var p = Path.Combine(meta, m.Cover);
             if (File.Exists(p)) return (_hosts.Url(root.Path, p, File.GetLastWriteTimeUtc(p)), "custom");
         }
         if (Directory.Exists(meta))
