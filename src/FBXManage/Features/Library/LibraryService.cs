@@ -303,8 +303,7 @@ public sealed class LibraryService
         if (name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) throw new IpcException("bad_request", "名称包含非法字符");
         string dest = Path.Combine(parentPath!, name);
         if (Directory.Exists(dest) || File.Exists(dest)) throw new IpcException("exists", "同名文件夹已存在");
-        var info = Directory.CreateDirectory(dest);
-        return BuildFolderCard(root, new DirectoryInfo(info.FullName));
+        return BuildFolderCard(root, Directory.CreateDirectory(dest));
     }
 
     public CardDto Rename(string? path, string? newName)
