@@ -96,7 +96,7 @@ public partial class MainWindow : Window
         catch (Exception ex)
         {
             AppPaths.Log("初始化 WebView2 失败: " + ex);
-            if (ex is Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException)
+            if (ex is WebView2RuntimeNotFoundException)
             {
                 SplashText.Text = "缺少 Microsoft Edge WebView2 运行时";
                 ShowRuntimeMissingDialog();
@@ -242,7 +242,7 @@ public partial class MainWindow : Window
             if (DwmSetWindowAttribute(hwnd, DwmwaUseImmersiveDarkMode, ref dark, sizeof(int)) != 0)
                 DwmSetWindowAttribute(hwnd, DwmwaUseImmersiveDarkModeLegacy, ref dark, sizeof(int));
             int caption = (10 << 16) | (7 << 8) | 7;
-            int text = (245 << 16) | (242 << 8) | (242);
+            int text = (245 << 16) | (242 << 8) | 242;
             DwmSetWindowAttribute(hwnd, DwmwaCaptionColor, ref caption, sizeof(int));
             DwmSetWindowAttribute(hwnd, DwmwaTextColor, ref text, sizeof(int));
         }
